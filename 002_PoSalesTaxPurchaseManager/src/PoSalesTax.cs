@@ -105,10 +105,10 @@ namespace PoSalesTax_PurchaseManager
                                 // 10 + 12 = 32.
                                 polnewtax = POLTOTAL - OldTax + imgtax;
                                
-                                // Same swap for total amount and subtotal. Values not sent in
-                                // Target count as 0 here, because the img variables start at 0.
-                                poltotaltax = POLTOTALAMT - OldTotAmt + imgtotaltax;
-                                polsubtotaltax = POLSUBTOTAL - OldSubTotal + imgsubtotal;
+                                // Same swap for total amount and subtotal. A value not sent in
+                                // Target is unchanged, so the stored one stays in the sum.
+                                poltotaltax = POLTOTALAMT - OldTotAmt + (PoLineitem.Contains("pm_totalamount") ? imgtotaltax : OldTotAmt);
+                                polsubtotaltax = POLSUBTOTAL - OldSubTotal + (PoLineitem.Contains("pm_subtotal") ? imgsubtotal : OldSubTotal);
 
                                 Trace.Trace("changed tax:" + polnewtax);
                                 updateTotalTax_PO(polnewtax, poltotaltax, polsubtotaltax, Service, Entity["pm_purchaseorderid"]);
