@@ -99,7 +99,14 @@ namespace Tests
         public void AutoNumber_NumbersNewPurchaseOrders()
         {
             Assert.Equal("PORD-0001", CreateNumberedOrder());
+            var plugin = new AutoNumber.AutoNumber();
+            // A concurrent create read the counter before the next create saved it.
+            Entity counterReadEarlier = plugin.GetAllAutoNumbers(service, "pm_purchaseorder")[0];
             Assert.Equal("PORD-0002", CreateNumberedOrder());
+
+            var order = new Entity("pm_purchaseorder");
+            plugin.UpdateEntity(counterReadEarlier, order, service, "pm_purchaseordernumber", null);
+            Assert.Equal("PORD-0003", order["pm_purchaseordernumber"]);
         }
 
         [Fact]

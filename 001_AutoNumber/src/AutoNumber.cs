@@ -111,6 +111,10 @@ namespace AutoNumber
         public void UpdateEntity(Entity Autonnumber, Entity purchaseorder, IOrganizationService service, string attributeToUpdate, string EntityPrefix)
         {
 
+            // Writing the counter's unchanged entity name first locks its row until this create's
+            // transaction ends, so a concurrent create waits here, then reads the number saved here.
+            service.Update(new Entity(Autonnumber.LogicalName, Autonnumber.Id) { ["pm_entityname"] = Autonnumber.GetAttributeValue<string>("pm_entityname") });
+            Autonnumber = service.Retrieve(Autonnumber.LogicalName, Autonnumber.Id, new ColumnSet(true));
             // GetAttributeValue<int> yields 0 when a field is absent. Missing begin and current
             // values therefore compare as equal.
             int begin = Autonnumber.GetAttributeValue<int>("pm_beginnumber");
