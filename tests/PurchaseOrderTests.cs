@@ -129,12 +129,17 @@ namespace Tests
             CreateLineWithAmounts(orderId, 50m, 5m);
 
             Entity order = Read("pm_purchaseorder", orderId);
-            // Lines 50 - discount 5 + tax 5 + shipping 10 + the total of 55 that PoSalesTax stored.
-            Assert.Equal(115m, Amount(order, "pm_subtotal"));
-            Assert.Equal(115m, Amount(order, "pm_totalamount"));
+            // Lines 50 - discount 5 + tax 5 + shipping 10.
+            Assert.Equal(50m, Amount(order, "pm_subtotal"));
+            Assert.Equal(60m, Amount(order, "pm_totalamount"));
             Assert.Equal(100000002, order.GetAttributeValue<OptionSetValue>("pm_shippingmethod").Value);
             Assert.Equal(ShipDate, order.GetAttributeValue<DateTime>("pm_desiredshipdate"));
             Assert.Equal(Account.Id, order.GetAttributeValue<EntityReference>("pm_accountid").Id);
+
+            // An order without a sales order gets its totals on line create and update too.
+            Guid plainOrderId = service.Create(new Entity("pm_purchaseorder"));
+            UpdateLineQuantity(CreateLine(plainOrderId, 1m, 20m, 0m), 2m);
+            Assert.Equal(40m, Amount(Read("pm_purchaseorder", plainOrderId), "pm_totalamount"));
         }
 
         [Fact]
@@ -214,8 +219,8 @@ namespace Tests
             CreateLineWithAmounts(orderId, 50m, 5m);
 
             Entity saved = Read("pm_purchaseorder", orderId);
-            // Lines 50 (discount 100 ignored) + tax 5 + the total of 55 that PoSalesTax stored.
-            Assert.Equal(110m, Amount(saved, "pm_totalamount"));
+            // Lines 50 (discount 100 ignored) + tax 5.
+            Assert.Equal(55m, Amount(saved, "pm_totalamount"));
             Assert.Equal(100000003, saved.GetAttributeValue<OptionSetValue>("pm_shippingmethod").Value);
         }
 

@@ -60,8 +60,9 @@ namespace PurchaseOrderLineItem
     }
 
     /// <summary>
-    /// Post-event plug-in for purchase order line items: on create, delete or update it
-    /// recalculates the parent purchase order's totals from all of its line items.
+    /// Plug-in for purchase order line items, post-event on create and update and pre-event on
+    /// delete (it reads the line being deleted): it recalculates the parent purchase order's
+    /// totals from all of its line items.
     /// </summary>
     public class PlineItem : IPlugin
     {
@@ -109,16 +110,17 @@ namespace PurchaseOrderLineItem
                             decimal tax = 0;
                             decimal shipping = 0;
                             decimal totalAmt = 0;
+                            decimal linesSubtotal = subtotal;
 
 
                             Entity purchaseOrder = _crmService.Retrieve("pm_purchaseorder", purchaseorderid, new ColumnSet(true));
-                            // Assumes the purchase order has pm_orderid set; if it is absent, the
-                            // indexer throws before the null check below is reached.
-                            EntityReference orderId = (EntityReference)purchaseOrder.Attributes["pm_orderid"];
+                            // A purchase order without pm_orderid has no sales order to copy from,
+                            // so an empty one stands in and only the totals are written.
+                            EntityReference orderId = purchaseOrder.GetAttributeValue<EntityReference>("pm_orderid");
                             // Account is listed twice in the ColumnSet; the sales order supplies
                             // the shipping method, delivery date and account that are copied onto
                             // the purchase order.
-                            Entity order = _crmService.Retrieve("salesorder", orderId.Id, new ColumnSet(Order_Attributes.SHIPPINGMETHOD, Order_Attributes.DELIVERYDATE, Order_Attributes.Account, Order_Attributes.Account));
+                            Entity order = orderId == null ? new Entity(Order_Attributes.ENTITYNAME) : _crmService.Retrieve("salesorder", orderId.Id, new ColumnSet(Order_Attributes.SHIPPINGMETHOD, Order_Attributes.DELIVERYDATE, Order_Attributes.Account, Order_Attributes.Account));
 
                             if (purchaseOrder != null)
                             {
@@ -135,11 +137,9 @@ namespace PurchaseOrderLineItem
                                     subtotal -= orderDiscount;
                                 subtotal = tax + subtotal;
                                 subtotal = shipping + subtotal;
-                                // Adds tax, shipping and the order's stored total to the
-                                // discounted line sum. For example, line sum 100, discount 30, tax
-                                // 5, shipping 10 and stored total 0 gives 85, which is then
-                                // written as both subtotal and total.
-                                subtotal = totalAmt + subtotal;
+                                // Adds tax and shipping to the discounted line sum. For example,
+                                // line sum 100, discount 30, tax 5 and shipping 10 gives a total
+                                // of 85, while the subtotal written is the line sum of 100.
 
                                 // The Id is set again so that the Update targets the purchase
                                 // order that was looked up from the line item.
@@ -154,7 +154,7 @@ namespace PurchaseOrderLineItem
                                     string shipping_method = getOptionSetText(Order_Attributes.ENTITYNAME, Order_Attributes.SHIPPINGMETHOD, DBshipingmethodvalue, _crmService);
                                     int shipping_value = getOptionSetValue(PurchaseOrder_Attributes.ENTITYNAME, PurchaseOrder_Attributes.SHIPPINGMETHOD, shipping_method, _crmService);
                                     purchaseOrder[PurchaseOrder_Attributes.TOTALAMOUNT] = new Money(subtotal);
-                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(subtotal);
+                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(linesSubtotal);
                                     // A result of 0 means no purchase order option had a matching
                                     // label, so the existing shipping method is left alone.
                                     if (shipping_value != 0)
@@ -165,7 +165,7 @@ namespace PurchaseOrderLineItem
                                 }
                                 else
                                 {
-                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(subtotal);
+                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(linesSubtotal);
                                     purchaseOrder[PurchaseOrder_Attributes.TOTALAMOUNT] = new Money(subtotal);
                                 }
 
@@ -277,7 +277,7 @@ namespace PurchaseOrderLineItem
                                 // Reloads the purchase order so the discount and shipping read
                                 // here reflect the first write.
                                 Entity poForDiscount = _crmService.Retrieve("pm_purchaseorder", purchaseorderid, new ColumnSet(true));
-                                EntityReference POOrderId = (EntityReference)poForDiscount.Attributes["pm_orderid"];
+                                EntityReference POOrderId = poForDiscount.GetAttributeValue<EntityReference>("pm_orderid");
                                 if (poForDiscount != null)
                                 {
                                     orderDiscount = poForDiscount.Attributes.Contains("pm_orderdiscount") && poForDiscount.Attributes["pm_orderdiscount"] != null ? ((Money)poForDiscount["pm_orderdiscount"]).Value : 0;
