@@ -110,7 +110,7 @@ namespace PurchaseOrderLineItem
                             decimal tax = 0;
                             decimal shipping = 0;
                             decimal totalAmt = 0;
-                            decimal linesSubtotal = subtotal;
+                            decimal lisubtotal = subtotal;
 
 
                             Entity purchaseOrder = _crmService.Retrieve("pm_purchaseorder", purchaseorderid, new ColumnSet(true));
@@ -154,7 +154,7 @@ namespace PurchaseOrderLineItem
                                     string shipping_method = getOptionSetText(Order_Attributes.ENTITYNAME, Order_Attributes.SHIPPINGMETHOD, DBshipingmethodvalue, _crmService);
                                     int shipping_value = getOptionSetValue(PurchaseOrder_Attributes.ENTITYNAME, PurchaseOrder_Attributes.SHIPPINGMETHOD, shipping_method, _crmService);
                                     purchaseOrder[PurchaseOrder_Attributes.TOTALAMOUNT] = new Money(subtotal);
-                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(linesSubtotal);
+                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(lisubtotal);
                                     // A result of 0 means no purchase order option had a matching
                                     // label, so the existing shipping method is left alone.
                                     if (shipping_value != 0)
@@ -165,7 +165,7 @@ namespace PurchaseOrderLineItem
                                 }
                                 else
                                 {
-                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(linesSubtotal);
+                                    purchaseOrder[PurchaseOrder_Attributes.SUBTOTAL] = new Money(lisubtotal);
                                     purchaseOrder[PurchaseOrder_Attributes.TOTALAMOUNT] = new Money(subtotal);
                                 }
 
