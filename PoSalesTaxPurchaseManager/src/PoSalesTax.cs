@@ -6,14 +6,14 @@ namespace PoSalesTax_PurchaseManager
         {
             Microsoft.Xrm.Sdk.Entity Entity;
             Microsoft.Xrm.Sdk.Entity PoLineitem = null;
-            decimal POLTOTAL = 0;
+            decimal POLTOTALTAX = 0;
             decimal POLTOTALAMT = 0;
             decimal POLSUBTOTAL = 0;
             Microsoft.Xrm.Sdk.IPluginExecutionContext Context = (Microsoft.Xrm.Sdk.IPluginExecutionContext)serviceprovider.GetService(typeof(Microsoft.Xrm.Sdk.IPluginExecutionContext));
             Microsoft.Xrm.Sdk.IOrganizationServiceFactory factory = (Microsoft.Xrm.Sdk.IOrganizationServiceFactory)serviceprovider.GetService(typeof(Microsoft.Xrm.Sdk.IOrganizationServiceFactory));
             // Calls run as the user who triggered the message, so that user's privileges apply to
             // the reads and the order update.
-            Microsoft.Xrm.Sdk.IOrganizationService Service = factory.CreateOrganizationService((System.Guid?)Context.UserId);
+            Microsoft.Xrm.Sdk.IOrganizationService Service = factory.CreateOrganizationService(Context.UserId);
             Microsoft.Xrm.Sdk.ITracingService Trace = (Microsoft.Xrm.Sdk.ITracingService)serviceprovider.GetService(typeof(Microsoft.Xrm.Sdk.ITracingService));
 
             try
@@ -30,23 +30,23 @@ namespace PoSalesTax_PurchaseManager
                     Entity = Service.Retrieve(PoLineitem.LogicalName, PoLineitem.Id, new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "pm_tax", "pm_purchaseorderid", "pm_totalamount", "pm_subtotal" }));
                     // On create the sum is used as is, so the new line is expected to be among the
                     // queried rows.
-                    POLTOTAL = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
-                    Trace.Trace("Sum of all polines:" + POLTOTAL);
-                    updateTotalTax_PO(POLTOTAL, POLTOTALAMT, POLSUBTOTAL, Service, Entity["pm_purchaseorderid"]);
+                    POLTOTALTAX = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
+                    Trace.Trace("Sum of all polines:" + POLTOTALTAX);
+                    updateTotalTax_PO(POLTOTALTAX, POLTOTALAMT, POLSUBTOTAL, Service, Entity["pm_purchaseorderid"]);
                     Trace.Trace("new tax updated");
                 }
                 else
                 {
                     if ((Context.MessageName.ToLower() == "update"))
                     {
-                        decimal imgtax = 0;
-                        decimal imgtotaltax = 0;
-                        decimal imgsubtotal = 0;
+                        decimal newTax = 0;
+                        decimal newTotAmt = 0;
+                        decimal newSubTotal = 0;
 
 
                         decimal polnewtax = 0;
-                        decimal poltotaltax = 0;
-                        decimal polsubtotaltax = 0;
+                        decimal polnewtotalamt = 0;
+                        decimal polnewsubtotal = 0;
                         Trace.Trace("in update message");
                         if ((Context.InputParameters.Contains("Target") && Context.InputParameters["Target"] is Microsoft.Xrm.Sdk.Entity) && Context.PrimaryEntityName.ToLower() == "pm_purchaseorderlineitem")
                         {
@@ -63,11 +63,11 @@ namespace PoSalesTax_PurchaseManager
                                 Trace.Trace("in po line has tax");
                                 Trace.Trace("tax not null");
                                 if (PoLineitem.Contains("pm_tax") && PoLineitem["pm_tax"] != null)
-                                    imgtax = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_tax"]).Value;
+                                    newTax = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_tax"]).Value;
                                 if (PoLineitem.Contains("pm_totalamount") && PoLineitem["pm_totalamount"] != null)
-                                    imgtotaltax = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_totalamount"]).Value;
+                                    newTotAmt = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_totalamount"]).Value;
                                 if (PoLineitem.Contains("pm_subtotal") && PoLineitem["pm_subtotal"] != null)
-                                    imgsubtotal = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_subtotal"]).Value;
+                                    newSubTotal = ((Microsoft.Xrm.Sdk.Money)PoLineitem["pm_subtotal"]).Value;
                                 // Reads the line as stored, not as sent, so the stored values can
                                 // be taken back out of the sum. It also supplies
                                 // pm_purchaseorderid, which an update Target may not carry.
@@ -96,22 +96,22 @@ namespace PoSalesTax_PurchaseManager
 
                                 Trace.Trace("old tax:" + OldTax);
 
-                                POLTOTAL = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
+                                POLTOTALTAX = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
 
-                                Trace.Trace("Sum of all polines:" + POLTOTAL);
+                                Trace.Trace("Sum of all polines:" + POLTOTALTAX);
 
                                 // Swaps this line's stored tax for the incoming value within the
                                 // order's sum. Example: sum 30, stored 10, incoming 12 gives 30 -
                                 // 10 + 12 = 32.
-                                polnewtax = POLTOTAL - OldTax + imgtax;
+                                polnewtax = POLTOTALTAX - OldTax + newTax;
                                
                                 // Same swap for total amount and subtotal. A value not sent in
                                 // Target is unchanged, so the stored one stays in the sum.
-                                poltotaltax = POLTOTALAMT - OldTotAmt + (PoLineitem.Contains("pm_totalamount") ? imgtotaltax : OldTotAmt);
-                                polsubtotaltax = POLSUBTOTAL - OldSubTotal + (PoLineitem.Contains("pm_subtotal") ? imgsubtotal : OldSubTotal);
+                                polnewtotalamt = POLTOTALAMT - OldTotAmt + (PoLineitem.Contains("pm_totalamount") ? newTotAmt : OldTotAmt);
+                                polnewsubtotal = POLSUBTOTAL - OldSubTotal + (PoLineitem.Contains("pm_subtotal") ? newSubTotal : OldSubTotal);
 
                                 Trace.Trace("changed tax:" + polnewtax);
-                                updateTotalTax_PO(polnewtax, poltotaltax, polsubtotaltax, Service, Entity["pm_purchaseorderid"]);
+                                updateTotalTax_PO(polnewtax, polnewtotalamt, polnewsubtotal, Service, Entity["pm_purchaseorderid"]);
                                 Trace.Trace("new tax updated");
                             }
                         }
@@ -143,19 +143,19 @@ namespace PoSalesTax_PurchaseManager
                                 if (Entity.Contains("pm_subtotal") && Entity["pm_subtotal"] != null)
                                     OldSubtotal = ((Microsoft.Xrm.Sdk.Money)Entity["pm_subtotal"]).Value;
                                 Trace.Trace("old tax:" + OldTax);
-                                POLTOTAL = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
+                                POLTOTALTAX = RetrieveSumofAllPOLTaxes(Entity, Service, out POLTOTALAMT, out POLSUBTOTAL);
 
-                                Trace.Trace("Sum of all polines:" + POLTOTAL);
+                                Trace.Trace("Sum of all polines:" + POLTOTALTAX);
 
 
                                 // Takes the removed line's amounts out of the queried sums.
                                 // Example: sum 50, line tax 20 gives 30. An empty sum stays 0
                                 // rather than going negative.
-                                if (POLTOTAL != 0)
+                                if (POLTOTALTAX != 0)
                                 {
-                                    CurTax = POLTOTAL - OldTax;
+                                    CurTax = POLTOTALTAX - OldTax;
                                 }
-                                else if (POLTOTAL == 0)
+                                else if (POLTOTALTAX == 0)
                                 {
                                     CurTax = 0;
 
@@ -208,7 +208,7 @@ namespace PoSalesTax_PurchaseManager
         /// </summary>
         private decimal RetrieveSumofAllPOLTaxes(Microsoft.Xrm.Sdk.Entity poLineItem, Microsoft.Xrm.Sdk.IOrganizationService service, out decimal SumofTotal, out decimal sumSubTotal)
         {
-            decimal POLTOTAL = 0;
+            decimal POLTOTALTAX = 0;
             decimal POLTOTALAMT = 0;
             decimal POLSUBTOTAL = 0;
             int fetchCount = 5000;
@@ -218,9 +218,9 @@ namespace PoSalesTax_PurchaseManager
 
             query.ColumnSet = new Microsoft.Xrm.Sdk.Query.ColumnSet(new string[] { "pm_tax", "pm_totalamount", "pm_subtotal" });
             // Throws if poLineItem has no pm_purchaseorderid or it is not an EntityReference.
-            Microsoft.Xrm.Sdk.Query.ConditionExpression lineItem = new Microsoft.Xrm.Sdk.Query.ConditionExpression("pm_purchaseorderid", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, ((Microsoft.Xrm.Sdk.EntityReference)poLineItem["pm_purchaseorderid"]).Id);
+            Microsoft.Xrm.Sdk.Query.ConditionExpression condition = new Microsoft.Xrm.Sdk.Query.ConditionExpression("pm_purchaseorderid", Microsoft.Xrm.Sdk.Query.ConditionOperator.Equal, ((Microsoft.Xrm.Sdk.EntityReference)poLineItem["pm_purchaseorderid"]).Id);
             Microsoft.Xrm.Sdk.Query.FilterExpression filter = new Microsoft.Xrm.Sdk.Query.FilterExpression();
-            filter.AddCondition(lineItem);
+            filter.AddCondition(condition);
 
             query.Criteria = filter;
 
@@ -247,14 +247,14 @@ namespace PoSalesTax_PurchaseManager
                     Microsoft.Xrm.Sdk.Messages.RetrieveMultipleResponse response = (Microsoft.Xrm.Sdk.Messages.RetrieveMultipleResponse)service.Execute(fetchRequest);
                     if (response.EntityCollection.Entities.Count > 0)
                     {
-                        foreach (Microsoft.Xrm.Sdk.Entity a in response.EntityCollection.Entities)
+                        foreach (Microsoft.Xrm.Sdk.Entity line in response.EntityCollection.Entities)
                         {
-                            if (a.Contains("pm_tax") && a["pm_tax"] != null)
-                                POLTOTAL += ((Microsoft.Xrm.Sdk.Money)a["pm_tax"]).Value;
-                            if (a.Contains("pm_totalamount") && a["pm_totalamount"] != null)
-                                POLTOTALAMT += ((Microsoft.Xrm.Sdk.Money)a["pm_totalamount"]).Value;
-                            if (a.Contains("pm_subtotal") && a["pm_subtotal"] != null)
-                                POLSUBTOTAL += ((Microsoft.Xrm.Sdk.Money)a["pm_subtotal"]).Value;
+                            if (line.Contains("pm_tax") && line["pm_tax"] != null)
+                                POLTOTALTAX += ((Microsoft.Xrm.Sdk.Money)line["pm_tax"]).Value;
+                            if (line.Contains("pm_totalamount") && line["pm_totalamount"] != null)
+                                POLTOTALAMT += ((Microsoft.Xrm.Sdk.Money)line["pm_totalamount"]).Value;
+                            if (line.Contains("pm_subtotal") && line["pm_subtotal"] != null)
+                                POLSUBTOTAL += ((Microsoft.Xrm.Sdk.Money)line["pm_subtotal"]).Value;
                         }
                     }
                     // Check for more records.
@@ -270,7 +270,7 @@ namespace PoSalesTax_PurchaseManager
                         // An order with no lines returns 0 for all three sums.
                         SumofTotal = POLTOTALAMT;
                         sumSubTotal = POLSUBTOTAL;
-                        return POLTOTAL;
+                        return POLTOTALTAX;
                     }
                 }
             }
@@ -286,18 +286,18 @@ namespace PoSalesTax_PurchaseManager
 
 
         /// <summary>
-        /// Overwrites the three order totals with the given values. p must be an EntityReference to
-        /// the order; any other type throws an InvalidCastException, which is rethrown as
-        /// InvalidPluginExecutionException.
+        /// Overwrites the three order totals with the given values. purchaseorderid must be an
+        /// EntityReference to the order; any other type throws an InvalidCastException, which is
+        /// rethrown as InvalidPluginExecutionException.
         /// </summary>
-        private void updateTotalTax_PO(decimal SumofTax, decimal SumofTotal, decimal sumofSubTotal, Microsoft.Xrm.Sdk.IOrganizationService service, object p)
+        private void updateTotalTax_PO(decimal SumofTax, decimal SumofTotal, decimal sumofSubTotal, Microsoft.Xrm.Sdk.IOrganizationService service, object purchaseorderid)
         {
             try
             {
                 // Only the three total fields are set, so the update leaves the order's other
                 // fields untouched.
-                Microsoft.Xrm.Sdk.Entity PO = new Microsoft.Xrm.Sdk.Entity(((Microsoft.Xrm.Sdk.EntityReference)p).LogicalName);
-                PO.Id = ((Microsoft.Xrm.Sdk.EntityReference)p).Id;
+                Microsoft.Xrm.Sdk.Entity PO = new Microsoft.Xrm.Sdk.Entity(((Microsoft.Xrm.Sdk.EntityReference)purchaseorderid).LogicalName);
+                PO.Id = ((Microsoft.Xrm.Sdk.EntityReference)purchaseorderid).Id;
                 PO["pm_totaltax"] = new Microsoft.Xrm.Sdk.Money(SumofTax);
                 PO["pm_totalamount"] = new Microsoft.Xrm.Sdk.Money(SumofTotal);
                 PO["pm_subtotal"] = new Microsoft.Xrm.Sdk.Money(sumofSubTotal);
