@@ -50,7 +50,7 @@ namespace AutoNumber
                         Auto.Attributes["pm_beginnumber"] = 1;
                         Auto.Attributes["pm_seperator"] = "-";
                         Auto.Attributes["pm_isauto"] = true;
-                        Guid autoguid = service.Create(Auto);
+                        service.Create(Auto);
                         if (attribute != String.Empty)
                         {
                             if (pre != null)
@@ -151,22 +151,22 @@ namespace AutoNumber
                 }
                 else
                 {
-                    int test = Autonnumber.GetAttributeValue<int>("pm_uniquenumber");
+                    int number = Autonnumber.GetAttributeValue<int>("pm_uniquenumber");
                     string lastnum = "";
                     // With pm_isauto true, pm_uniquenumber holds the last number issued, so it is
                     // incremented before use. A record created with 1 gives "0002" next and then
                     // stores 2.
                     if ((bool)(Autonnumber["pm_isauto"]) == true)
                     {
-                        test = test + 1;
-                        lastnum = GetUniqueNumber(test);
+                        number = number + 1;
+                        lastnum = GetUniqueNumber(number);
                     }
                     else
                     {
 
                         // With pm_isauto false, pm_uniquenumber holds the next number to issue. It
                         // is used as is and stored plus one after.
-                        lastnum = GetUniqueNumber(test);
+                        lastnum = GetUniqueNumber(number);
                     }
 
                     if (attributeToUpdate != string.Empty)
@@ -178,11 +178,11 @@ namespace AutoNumber
                     }
 
                     if ((bool)(Autonnumber["pm_isauto"]) == true)
-                        Autonnumber.Attributes["pm_uniquenumber"] = test;
+                        Autonnumber.Attributes["pm_uniquenumber"] = number;
                     else
                     {
                         if ((bool)(Autonnumber["pm_isauto"]) == false)
-                            Autonnumber.Attributes["pm_uniquenumber"] = (test + 1);
+                            Autonnumber.Attributes["pm_uniquenumber"] = (number + 1);
                     }
                     // The advanced counter is saved after the number is set on the order.
                     service.Update(Autonnumber);
