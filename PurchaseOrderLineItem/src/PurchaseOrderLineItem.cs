@@ -81,15 +81,15 @@ namespace PurchaseOrderLineItem
 
             // Reads the line item back from the server with every column, so this needs the record
             // to still be readable at this stage of the message.
-            Entity entityToSave = _crmService.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(true));
+            Entity lineItem = _crmService.Retrieve(context.PrimaryEntityName, context.PrimaryEntityId, new ColumnSet(true));
 
-            if (entityToSave != null)
+            if (lineItem != null)
             {
                 if (context.MessageName.ToString() == "Create")
                 {
-                    if (entityToSave.Attributes.Contains("pm_purchaseorderid"))
+                    if (lineItem.Attributes.Contains("pm_purchaseorderid"))
                     {
-                        Guid purchaseorderid = ((EntityReference)entityToSave["pm_purchaseorderid"]).Id;
+                        Guid purchaseorderid = ((EntityReference)lineItem["pm_purchaseorderid"]).Id;
 
                         if (purchaseorderid != Guid.Empty)
                         {
@@ -197,9 +197,9 @@ namespace PurchaseOrderLineItem
                 {
                     decimal subtotal = 0;
                     decimal totalAmt = 0;
-                    if (entityToSave.Attributes.Contains("pm_purchaseorderid"))
+                    if (lineItem.Attributes.Contains("pm_purchaseorderid"))
                     {
-                        Guid purchaseorderid = ((EntityReference)entityToSave["pm_purchaseorderid"]).Id;
+                        Guid purchaseorderid = ((EntityReference)lineItem["pm_purchaseorderid"]).Id;
 
                         if (purchaseorderid != Guid.Empty)
                         {
@@ -212,8 +212,8 @@ namespace PurchaseOrderLineItem
                                 totalamount += line.Attributes.Contains("pm_totalamount") && line.Attributes["pm_totalamount"] != null ? ((Money)line["pm_totalamount"]).Value : 0;
                             }
 
-                            subtotal = entityToSave.Attributes.Contains("pm_subtotal") && entityToSave.Attributes["pm_subtotal"] != null ? ((Money)entityToSave["pm_subtotal"]).Value : 0;
-                            totalAmt = entityToSave.Attributes.Contains("pm_totalamount") && entityToSave.Attributes["pm_totalamount"] != null ? ((Money)entityToSave["pm_totalamount"]).Value : 0;
+                            subtotal = lineItem.Attributes.Contains("pm_subtotal") && lineItem.Attributes["pm_subtotal"] != null ? ((Money)lineItem["pm_subtotal"]).Value : 0;
+                            totalAmt = lineItem.Attributes.Contains("pm_totalamount") && lineItem.Attributes["pm_totalamount"] != null ? ((Money)lineItem["pm_totalamount"]).Value : 0;
 
                             // Subtracting the deleted line's amounts. For example, lines of 40 and
                             // 60 with the 60 line being deleted gives 100 - 60 = 40.
@@ -277,7 +277,6 @@ namespace PurchaseOrderLineItem
                                 // Reloads the purchase order so the discount and shipping read
                                 // here reflect the first write.
                                 Entity poForDiscount = _crmService.Retrieve("pm_purchaseorder", purchaseorderid, new ColumnSet(true));
-                                EntityReference POOrderId = poForDiscount.GetAttributeValue<EntityReference>("pm_orderid");
                                 if (poForDiscount != null)
                                 {
                                     orderDiscount = poForDiscount.Attributes.Contains("pm_orderdiscount") && poForDiscount.Attributes["pm_orderdiscount"] != null ? ((Money)poForDiscount["pm_orderdiscount"]).Value : 0;
@@ -369,10 +368,7 @@ namespace PurchaseOrderLineItem
 
             foreach (OptionMetadata omd in optionsetMetadata.Options)
             {
-                int? option = omd.Value;
-                int stateValue = optionsetValue;
-
-                if (option == stateValue)
+                if (omd.Value == optionsetValue)
                 {
                     // Throws if an option has no label in the user's language.
                     retVal = omd.Label.UserLocalizedLabel.Label.ToString();

@@ -74,8 +74,6 @@ namespace PurchaseOrderLineItem
                 decimal lineItemSubTotal = 0m;
                 decimal ItemsTotalAfterDiscount = 0m;
 
-                var oTarget = (Entity)context.InputParameters["Target"];
-
                 Entity _EntityImage = context.PostEntityImages["Discount"];
                 // The post image holds the whole saved order, while Target carries only the fields
                 // sent in this request. So shipping and discount are read here even when they were
